@@ -42,7 +42,8 @@ namespace Torritix.TechHub.Common.Utilities.BaseClasses
             GetAllDevInfoForClassGuid(classGuid.ToString("B"), devices);
             return (itemIds ?? []).Select(itemId =>
             {
-                var device = devices.FirstOrDefault(d => string.Equals(d.DeviceId, GetPnpDeviceId(itemId), StringComparison.OrdinalIgnoreCase));
+                var pnpDeviceId = GetPnpDeviceId(itemId);
+                var device = devices.FirstOrDefault(d => string.Equals(d.DeviceId, pnpDeviceId, StringComparison.OrdinalIgnoreCase));
                 var found = device is { IsPresent: true };
                 return (itemId, found, found && device.ProblemCode != 0);
             }).ToList();
