@@ -145,7 +145,12 @@ namespace Torritix.TechHub.DiagnosticResults
 {
     public sealed partial class FingerprintDiagnosticResult
     {
-        public DatatypeMetadata Metadata { get; } = new(nameof(FingerprintDiagnosticResult), new Guid("0b7c5e0e-3f5a-4c8e-9d57-2f8f1c1a6e41"));
+        private static readonly DatatypeMetadata ResultMetadata = new(nameof(FingerprintDiagnosticResult), new Guid("0b7c5e0e-3f5a-4c8e-9d57-2f8f1c1a6e41"));
+
+        /// <summary>
+        /// The metadata of the datatype, the same for every result.
+        /// </summary>
+        public DatatypeMetadata Metadata => ResultMetadata;
     }
 
     public static class FingerprintDiagnosticInfo
