@@ -25,7 +25,7 @@ namespace Torritix.TechHub.Plugins
     /// <summary>
     /// Fingerprint diagnostic plugin
     /// </summary>
-    [PluginAttribute(id:Id, name:Name, Version = "1.0.0.0", Description = "Run the fingerprint diagnostic test")]
+    [PluginAttribute(id:Id, name:Name, Version = Version, Description = Description)]
     public class FingerprintDiagnostic : BaseDiagnosticPlugin
     {
         /// <summary>
