@@ -206,10 +206,10 @@ namespace Torritix.TechHub.Plugins
                         // delay, and it never checks cancellation.
                         while (status == "")
                         {
-                            status = await UiEngineInterfaceProxy!.GetTestStatus();
+                            status = await UiEngineInterfaceProxy.GetTestStatus();
                         }
 
-                        await UiEngineInterfaceProxy!.GetTestErrorCodes();
+                        await UiEngineInterfaceProxy.GetTestErrorCodes();
                     }
 
                     // Finalize progress reporting
