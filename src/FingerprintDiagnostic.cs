@@ -97,9 +97,7 @@ namespace Torritix.TechHub.Plugins
         [DiagnosticMethod]
         private async Task<List<DiagnosticsDatatypeItem<FingerprintDiagnosticResult>>> RunFingerprintDiagAsync(List<string> itemIDs, FingerprintDiagnosticArguments arguments, IProgress<ProgressUpdate> progress, CancellationToken cancellationToken)
         {
-            var fingerprintDataType = new FingerprintDiagnosticResult();
-
-            var deviceList = GetDeviceStatus(fingerprintDataType.Metadata.GetDatatypeGuid(),
+            var deviceList = GetDeviceStatus(new FingerprintDiagnosticResult().Metadata.GetDatatypeGuid(),
                                              itemIDs,
                                              progress,
                                              GetTestName(),
