@@ -28,7 +28,7 @@ namespace Torritix.TechHub.Plugins
     }
 
     /// <summary>
-    /// This method retrieve the Biometric data for a specific device or all devices
+    /// This class retrieves the Biometric data for a specific device or all devices
     /// </summary>
     public class BiometricSensorRetriever : DebugExProperty, IBiometricSensorRetriever
     {
@@ -107,7 +107,7 @@ namespace Torritix.TechHub.Plugins
 
 
         /// <summary>
-        /// Get all Fingerprint and Hello devices informaiton
+        /// Get all Fingerprint and Hello devices information
         /// </summary>
         public List<BiometricSensorDataEx> GetAllBiometricSensorData()
         {
